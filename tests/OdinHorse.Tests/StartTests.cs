@@ -1,0 +1,24 @@
+using System.Linq;
+using HarmonyLib;
+using Xunit;
+
+namespace OdinHorse.Tests;
+
+public sealed class StartTests(Game game) : GameTest(game)
+{
+	[Fact]
+	public void StartBindsConfigRegistersPrefabsLoadsClipsAndStylesLances()
+	{
+		Assert.True(Game.Plugin.Config.ContainsKey("Lance", "LanceMinSpeed"));
+		Assert.Equal(4f, MountedAttacks.LanceMinSpeed.Value);
+		Assert.Equal(10f, MountedAttacks.LanceFullSpeed.Value);
+		Assert.True(Game.Plugin.Config.ContainsKey("Weapon families", "Knives reach"));
+		Assert.False(Game.Plugin.Config.ContainsKey("Weapon families", "Bows reach"));
+		Assert.All(MountedAttacks.Families, f => Assert.NotNull(f.Enabled));
+
+		Assert.NotNull(ZNetScene.instance!.GetPrefab("prisaren_OdinHorse"));
+		Assert.All(MountedAttacks.LancePrefabNames, n => Assert.NotNull(ObjectDB.instance!.GetItemPrefab(n)!.transform.Find("attach")!.GetComponent<LanceStyle>()));
+		Assert.Equal(["Bombs"], MountedAttacks.Families.Where(f => !f.Available).Select(f => f.Name));
+		Assert.NotEmpty(Harmony.GetPatchInfo(AccessTools.Method(typeof(Player), nameof(Player.SetControls)))!.Prefixes);
+	}
+}
