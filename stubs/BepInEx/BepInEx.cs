@@ -30,7 +30,7 @@ namespace BepInEx
 		{
 			BepInPlugin info = GetType().GetCustomAttribute<BepInPlugin>();
 			Logger = new ManualLogSource(info.Name);
-			Config = new ConfigFile(Path.Combine(Paths.ConfigPath, info.GUID + ".cfg"));
+			Config = new ConfigFile();
 		}
 
 		public ConfigFile Config { get; }
@@ -41,13 +41,9 @@ namespace BepInEx
 
 namespace BepInEx.Configuration
 {
-	public sealed class ConfigFile(string configFilePath)
+	public sealed class ConfigFile
 	{
 		private readonly Dictionary<(string section, string key), object> m_entries = [];
-
-		public string ConfigFilePath { get; } = configFilePath;
-
-		public int Count => m_entries.Count;
 
 		public bool ContainsKey(string section, string key) => m_entries.ContainsKey((section, key));
 
@@ -66,7 +62,7 @@ namespace BepInEx.Configuration
 	{
 		public T Value { get; set; } = value;
 
-		public string Description { get; } = description;
+		public string Description => description;
 	}
 }
 

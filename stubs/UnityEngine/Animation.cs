@@ -96,7 +96,6 @@ public enum HumanBodyBones
 	RightFoot,
 	Spine,
 	Chest,
-	Neck,
 	Head,
 	LeftUpperArm,
 	RightUpperArm,

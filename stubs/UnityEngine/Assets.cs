@@ -93,8 +93,6 @@ public class Collider : Component
 public enum QueryTriggerInteraction
 {
 	UseGlobal,
-	Ignore,
-	Collide,
 }
 
 public static class LayerMask

@@ -177,8 +177,6 @@ public static class Mathf
 
 	public static float Max(float a, float b) => a > b ? a : b;
 
-	public static float Abs(float value) => Math.Abs(value);
-
 	public static float Atan2(float y, float x) => (float)Math.Atan2(y, x);
 
 	public static float Acos(float value) => (float)Math.Acos(value);

@@ -9,7 +9,6 @@ namespace UnityEngine.Rendering
 	{
 		OpenGLCore = 17,
 		Null = 4,
-		Vulkan = 21,
 	}
 }
 

@@ -39,8 +39,6 @@ public class Object
 
 	public override int GetHashCode() => m_id;
 
-	public override string ToString() => name;
-
 	public static void Destroy(Object? obj)
 	{
 		if (obj is null || obj.m_destroyed)
@@ -162,10 +160,6 @@ public class Object
 				return value;
 		}
 	}
-}
-
-public class ScriptableObject : Object
-{
 }
 
 [AttributeUsage(AttributeTargets.Field)]
@@ -346,8 +340,6 @@ public sealed class Transform : Component
 	public Vector3 up => rotation * Vector3.up;
 
 	public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
-	public Vector3 TransformPoint(Vector3 point) => position + rotation * point;
 
 	/// A direct child by name, or a path of names joined by '/'.
 	public Transform? Find(string path)

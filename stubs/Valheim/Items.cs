@@ -84,7 +84,6 @@ public sealed class HitData
 	{
 		Undefined,
 		PlayerHit,
-		EnemyHit,
 	}
 
 	public struct DamageTypes

@@ -35,8 +35,6 @@ public sealed class ZDO
 
 	public long GetOwner() => m_owner;
 
-	public void SetOwner(long owner) => m_owner = owner;
-
 	public long GetLong(int hash, long defaultValue = 0) => m_values.TryGetValue(hash, out long value) ? value : defaultValue;
 
 	public void Set(int hash, long value) => m_values[hash] = value;
