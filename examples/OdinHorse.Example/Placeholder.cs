@@ -65,7 +65,6 @@ public static class Placeholder
 		lance.AddComponent<ZNetView>();
 		lance.AddComponent<ItemDrop>().m_itemData.m_shared = new()
 		{
-			m_name = name,
 			m_skillType = Skills.SkillType.Polearms,
 			m_icons = [new Sprite(), new Sprite(), new Sprite()],
 			m_damages = new() { m_pierce = 60f },

@@ -17,10 +17,10 @@ World.Seat(player, horse);
 World.Frame(player);
 Console.WriteLine($"Seated on {horse.GetCharacter().name}; the animator runs '{player.m_animator.runtimeAnimatorController!.name}'.");
 
-player.SetControls(Vector3.zero, false, false, false, false, false, false, jump: true);
+player.SetControls(false, false, false, false, jump: true);
 Console.WriteLine($"Jump: the horse rises at {horse.GetCharacter().GetVelocity().y} m/s, saddle stamina {horse.m_stamina}, the rider stays seated: {player.IsAttached()}.");
 
 player.m_rightItem = World.Weapon("swing_longsword");
-player.SetControls(Vector3.zero, true, false, false, false, false, false, false);
+player.SetControls(true, false, false, false, false);
 World.Frame(player);
 Console.WriteLine($"Sword swing from the saddle: attacking {player.InAttack()}, the animator runs '{player.m_animator.runtimeAnimatorController!.name}'.");

@@ -51,18 +51,16 @@ namespace BepInEx.Configuration
 		{
 			if (!m_entries.TryGetValue((section, key), out object entry))
 			{
-				m_entries[(section, key)] = entry = new ConfigEntry<T>(defaultValue, description);
+				m_entries[(section, key)] = entry = new ConfigEntry<T>(defaultValue);
 			}
 
 			return (ConfigEntry<T>)entry;
 		}
 	}
 
-	public sealed class ConfigEntry<T>(T value, string description)
+	public sealed class ConfigEntry<T>(T value)
 	{
 		public T Value { get; set; } = value;
-
-		public string Description => description;
 	}
 }
 

@@ -232,21 +232,7 @@ public sealed class Animator : Behaviour
 		}
 	}
 
-	public Transform? GetBoneTransform(HumanBodyBones bone) => FindBone(transform, bone.ToString());
-
-	private static Transform? FindBone(Transform parent, string name)
-	{
-		for (int i = 0; i < parent.childCount; ++i)
-		{
-			Transform child = parent.GetChild(i);
-			if (child.name == name || FindBone(child, name) is { } found && (child = found) != null)
-			{
-				return child;
-			}
-		}
-
-		return null;
-	}
+	public Transform? GetBoneTransform(HumanBodyBones bone) => GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == bone.ToString());
 
 	public void SetIKPositionWeight(AvatarIKGoal goal, float value) => m_ik[goal] = (value, GetIKRotationWeight(goal));
 

@@ -123,12 +123,11 @@ public struct Quaternion
 	public static Quaternion Euler(float x, float y, float z) =>
 		AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
 
-	public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
-
-	public static Quaternion LookRotation(Vector3 forward, Vector3 up)
+	/// The rotation that faces forward with y up.
+	public static Quaternion LookRotation(Vector3 forward)
 	{
 		Vector3 f = forward.normalized;
-		Vector3 r = Vector3.Cross(up, f).normalized;
+		Vector3 r = Vector3.Cross(Vector3.up, f).normalized;
 		if (r.sqrMagnitude < 1e-6f)
 		{
 			r = Vector3.Cross(Vector3.forward, f).normalized;

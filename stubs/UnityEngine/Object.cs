@@ -73,26 +73,24 @@ public class Object
 	/// Copies a game object with its children and components as the engine does: serialized fields
 	/// (public or [SerializeField], not [NonSerialized]) are copied, and references into the copied
 	/// hierarchy point at the copies.
-	public static T Instantiate<T>(T original, Transform? parent = null) where T : Object
+	public static GameObject Instantiate(GameObject original, Transform? parent = null)
 	{
-		GameObject source = original is Component c ? c.gameObject : (GameObject)(Object)original;
 		Dictionary<Object, Object> map = [];
-		GameObject copy = CopyTree(source, parent, map);
-		copy.name = source.name + "(Clone)";
+		GameObject copy = CopyTree(original, parent, map);
+		copy.name = original.name + "(Clone)";
 		foreach (KeyValuePair<Object, Object> pair in map.Where(p => p.Key is Component && !(p.Key is Transform)).ToArray())
 		{
 			CopyFields(pair.Key, pair.Value, map);
 		}
 
-		return original is Component ? (T)map[original] : (T)(Object)copy;
+		return copy;
 	}
 
-	public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+	public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
 	{
-		T copy = Instantiate(original);
-		Transform transform = copy is Component c ? c.transform : ((GameObject)(Object)copy).transform;
-		transform.position = position;
-		transform.rotation = rotation;
+		GameObject copy = Instantiate(original);
+		copy.transform.position = position;
+		copy.transform.rotation = rotation;
 		return copy;
 	}
 
@@ -310,10 +308,6 @@ public sealed class Transform : Component
 
 	public Quaternion localRotation { get; set; } = Quaternion.identity;
 
-	public int childCount => m_children.Count;
-
-	public Transform GetChild(int index) => m_children[index];
-
 	public void SetParent(Transform? newParent)
 	{
 		parent?.m_children.Remove(this);
@@ -341,15 +335,6 @@ public sealed class Transform : Component
 
 	public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
-	/// A direct child by name, or a path of names joined by '/'.
-	public Transform? Find(string path)
-	{
-		Transform? current = this;
-		foreach (string part in path.Split('/'))
-		{
-			current = current?.m_children.FirstOrDefault(c => c.name == part);
-		}
-
-		return current;
-	}
+	/// A direct child by name.
+	public Transform? Find(string name) => m_children.FirstOrDefault(c => c.name == name);
 }

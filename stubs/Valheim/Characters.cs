@@ -16,19 +16,14 @@ public sealed class Skills
 {
 	public enum SkillType
 	{
-		None,
 		Swords,
 		Knives,
 		Clubs,
 		Polearms,
-		Spears,
 		Axes,
 		Bows,
 		ElementalMagic,
 		BloodMagic,
-		Unarmed,
-		Pickaxes,
-		Crossbows,
 	}
 
 	public readonly Dictionary<SkillType, float> m_levels = [];
@@ -50,7 +45,6 @@ public class Character : MonoBehaviour
 	public enum Faction
 	{
 		Players,
-		AnimalsVeg,
 		ForestMonsters,
 	}
 
@@ -209,7 +203,7 @@ public sealed class Player : Humanoid
 	[NonSerialized]
 	public string m_attachAnimation = "";
 	[NonSerialized]
-	public bool m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold, m_blocking;
+	public bool m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold;
 	[NonSerialized]
 	public float m_attackDrawTime;
 	public readonly Skills m_skills = new();
@@ -228,7 +222,7 @@ public sealed class Player : Humanoid
 	}
 
 	/// A seated player can't attack: the attack input is dropped while attached.
-	public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump)
+	public void SetControls(bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool jump)
 	{
 		if (IsAttached())
 		{
@@ -239,7 +233,6 @@ public sealed class Player : Humanoid
 		m_attackHold = attackHold;
 		m_secondaryAttack = secondaryAttack;
 		m_secondaryAttackHold = secondaryAttackHold;
-		m_blocking = block || blockHold;
 		if (jump)
 		{
 			Jump();

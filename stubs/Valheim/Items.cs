@@ -33,18 +33,13 @@ public sealed class ItemDrop : MonoBehaviour
 
 		public enum ItemType
 		{
-			None,
 			OneHandedWeapon,
-			TwoHandedWeapon,
-			Bow,
-			Shield,
 			Torch,
 		}
 
 		[Serializable]
 		public sealed class SharedData
 		{
-			public string m_name = "";
 			public ItemType m_itemType = ItemType.OneHandedWeapon;
 			public Skills.SkillType m_skillType = Skills.SkillType.Swords;
 			public Attack m_attack = new();
@@ -211,8 +206,9 @@ public sealed class VisEquipment : MonoBehaviour
 	/// The owner writes its right item into the ZDO; every copy shows the item the ZDO names.
 	public void UpdateEquipmentVisuals()
 	{
-		ZDO zdo = (m_nViewOverride != null ? m_nViewOverride : m_nview).GetZDO();
-		if ((m_nViewOverride != null ? m_nViewOverride : m_nview).IsOwner() && GetComponent<Humanoid>() is { } humanoid)
+		ZNetView view = m_nViewOverride != null ? m_nViewOverride : m_nview;
+		ZDO zdo = view.GetZDO();
+		if (view.IsOwner() && GetComponent<Humanoid>() is { } humanoid)
 		{
 			zdo.Set(s_rightItem, humanoid.m_rightItem?.m_dropPrefab?.name.GetStableHashCode() ?? 0);
 			zdo.Set(s_rightItemVariant, humanoid.m_rightItem?.m_variant ?? 0);

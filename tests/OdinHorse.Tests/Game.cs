@@ -66,7 +66,7 @@ public abstract class GameTest(Game game) : IDisposable
 	}
 
 	protected static void Controls(Player player, bool attack = false, bool secondary = false, bool jump = false) =>
-		player.SetControls(Vector3.zero, attack, attack, secondary, secondary, false, false, jump);
+		player.SetControls(attack, attack, secondary, secondary, jump);
 
 	protected static string Log(Action action)
 	{
