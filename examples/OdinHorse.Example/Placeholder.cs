@@ -1,6 +1,6 @@
 // The host side's placeholder of the mod's asset bundle, art that can't be had here: blank prefabs,
 // materials and clips under the names the mod loads, handed to the stand-in AssetBundle under the
-// bundle's name. The Bombs family's clip is left out, as art not made yet.
+// bundle's name.
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -83,7 +83,7 @@ public static class Placeholder
 	{
 		string[] variants = ["1H", "Shield", "Bow", "TwoHanded", "Atgeir", "Battleaxe", "Crossbow", "DualWield", "Staff", "Greatsword", "MagicItem",
 			"Feaster", "Scythe", "Plain", "Lance", "LanceCouched", "LanceShield", "LanceCouchedShield"];
-		IEnumerable<string> names = MountedAttacks.Families.Where(f => f.Name != "Bombs").SelectMany(f => f.Clips).Select(c => "Mounted_" + c.Replace(" ", "_"))
+		IEnumerable<string> names = MountedAttacks.Families.SelectMany(f => f.Clips).Select(c => "Mounted_" + c.Replace(" ", "_"))
 			.Concat(from v in variants from r in new[] { "Riding_Idle", "Riding_Walk", "Riding_Canter" } select $"Mounted_{r}_{v}")
 			.Concat(["Mounted_Block_idle", "Mounted_Sword_And_Shield_Idle", "Mounted_fight_idle", "Mounted_Block_Bow_Idle", "Mounted_Crossbow_Idle_Block",
 				"Mounted_Knife_Idle_Block", "Mounted_Block_Idle_Staff", "Mounted_Lance_Block", "Mounted_Lance_Lower", "Mounted_Lance_Lower_Shield",

@@ -65,7 +65,7 @@ public sealed class MountedAttackTests(Game game) : GameTest(game)
 	public void UnavailableFamiliesDropTheInputAndAnotherMachinesCopyFollowsTheZdo()
 	{
 		(Player rider, _) = Ride();
-		foreach (string animation in new[] { "emote_wave", "throw_bomb", "swing_longsword" })
+		foreach (string animation in new[] { "emote_wave", "swing_longsword" })
 		{
 			rider.m_rightItem = World.Weapon(animation);
 			MountedAttacks.Families[0].Enabled!.Value = false;

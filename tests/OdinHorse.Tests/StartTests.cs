@@ -1,4 +1,3 @@
-using System.Linq;
 using HarmonyLib;
 using Xunit;
 
@@ -18,7 +17,7 @@ public sealed class StartTests(Game game) : GameTest(game)
 
 		Assert.NotNull(ZNetScene.instance!.GetPrefab("prisaren_OdinHorse"));
 		Assert.All(MountedAttacks.LancePrefabNames, n => Assert.NotNull(ObjectDB.instance!.GetItemPrefab(n)!.transform.Find("attach")!.GetComponent<LanceStyle>()));
-		Assert.Equal(["Bombs"], MountedAttacks.Families.Where(f => !f.Available).Select(f => f.Name));
+		Assert.All(MountedAttacks.Families, f => Assert.True(f.Available, f.Name));
 		Assert.NotEmpty(Harmony.GetPatchInfo(AccessTools.Method(typeof(Player), nameof(Player.SetControls)))!.Prefixes);
 	}
 }
