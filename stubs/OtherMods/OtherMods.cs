@@ -14,17 +14,8 @@ namespace DualWield
 
 namespace QuickMod.BowString
 {
-	/// Poses the bow hand while drawing.
-	public sealed class BowDrawDriver : MonoBehaviour
-	{
-		public void LateUpdate()
-		{
-			if (enabled && GetComponent<Player>().m_animator.GetBoneTransform(HumanBodyBones.LeftHand) is { } hand)
-			{
-				hand.localRotation = Quaternion.Euler(0f, 90f, 0f);
-			}
-		}
-	}
+	/// Poses the bow hand while drawing; OdinHorse only finds it and switches it off, so it stays empty here.
+	public sealed class BowDrawDriver : MonoBehaviour;
 }
 
 namespace BetterRiding.Behaviour
