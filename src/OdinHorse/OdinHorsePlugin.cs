@@ -25,12 +25,11 @@ public sealed class OdinHorsePlugin : BaseUnityPlugin
 
 	private void Awake()
 	{
-		// The bundle is embedded under the name SoundMixMan gives resources: assembly, folder, file.
+		// The bundle is embedded under the name SoundMixMan gives resources: assembly, folder, file. The
+		// stream is left open: the bundle reads its assets from it for as long as it is loaded.
 		Assembly assembly = Assembly.GetExecutingAssembly();
-		using (Stream stream = assembly.GetManifestResourceStream($"{assembly.GetName().Name}.assets.{BundleName}"))
-		{
-			s_bundle = AssetBundle.LoadFromStream(stream);
-		}
+		Stream stream = assembly.GetManifestResourceStream($"{assembly.GetName().Name}.assets.{BundleName}");
+		s_bundle = AssetBundle.LoadFromStream(stream);
 
 		if (s_bundle == null)
 		{

@@ -51,7 +51,8 @@ public static class SoundMixMan
 			string assetResourcePath = assembly.GetName().Name + "." + folderName + "." + assetBundleFileName;
 			try
 			{
-				using Stream stream = assembly.GetManifestResourceStream(assetResourcePath);
+				// The stream is left open: the bundle reads its assets from it for as long as it is loaded.
+				Stream stream = assembly.GetManifestResourceStream(assetResourcePath);
 				if (stream != null)
 				{
 					bundle = AssetBundle.LoadFromStream(stream);

@@ -160,6 +160,7 @@ public sealed class AssetBundle : Object
 	// Host side: the contents of each bundle that can't be had here, by bundle name.
 	private static readonly Dictionary<string, Object[]> s_built = [];
 	private Object[] m_assets = [];
+	private Stream m_stream = Stream.Null;
 
 	public static void Build(string name, params Object[] assets)
 	{
@@ -172,7 +173,8 @@ public sealed class AssetBundle : Object
 	}
 
 	/// The stream holds the bundle's name; the bundle is what the host built under it. A bundle that
-	/// is already loaded can't be loaded again.
+	/// is already loaded can't be loaded again. As in the engine, the bundle reads its assets from the
+	/// stream, so the stream must stay open while the bundle is loaded.
 	public static AssetBundle? LoadFromStream(Stream stream)
 	{
 		string name = new StreamReader(stream).ReadToEnd().Trim();
@@ -182,14 +184,25 @@ public sealed class AssetBundle : Object
 			return null;
 		}
 
-		return new AssetBundle { name = name, m_assets = assets };
+		return new AssetBundle { name = name, m_assets = assets, m_stream = stream };
 	}
 
 	public bool Contains(string name) => m_assets.Any(a => a.name == name);
 
-	public T LoadAsset<T>(string name) where T : Object => m_assets.OfType<T>().FirstOrDefault(a => a.name == name)!;
+	public T LoadAsset<T>(string name) where T : Object => Read().OfType<T>().FirstOrDefault(a => a.name == name)!;
 
-	public T[] LoadAllAssets<T>() where T : Object => m_assets.OfType<T>().ToArray();
+	public T[] LoadAllAssets<T>() where T : Object => Read().OfType<T>().ToArray();
+
+	private Object[] Read()
+	{
+		if (m_stream.CanRead)
+		{
+			return m_assets;
+		}
+
+		Debug.LogError($"The asset bundle '{name}' can't read its assets: its stream is closed.");
+		return [];
+	}
 }
 
 public static class Debug

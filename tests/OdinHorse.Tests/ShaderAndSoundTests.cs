@@ -1,5 +1,6 @@
 using System.Linq;
 using OdinHorse.Example;
+using SoundMixManager;
 using UnityEngine;
 using UnityEngine.Audio;
 using UnityEngine.Rendering;
@@ -43,5 +44,19 @@ public sealed class ShaderAndSoundTests(Game game) : GameTest(game)
 		AudioMixerGroup sfx = World.WakeAudio("Master", "Master/SFX").m_masterMixer.FindMatchingGroups("SFX")[0];
 		effect.m_effectPrefabs = [bundled.gameObject];
 		Assert.Equal([sfx, sfx, music], new[] { bundled, loose, grouped }.Select(a => a.outputAudioMixerGroup));
+
+		// A bundle registered by name that isn't loaded yet comes from the mod's resources, and still
+		// hands over its sounds when AudioMan wakes later.
+		AssetBundle loaded = Resources.FindObjectsOfTypeAll<AssetBundle>().Single(b => b.name == "odinhorse");
+		Object[] assets = loaded.LoadAllAssets<Object>();
+		AudioSource fresh = new GameObject("sfx_fresh").AddComponent<AudioSource>();
+		AssetBundle.Build("odinhorse", fresh.gameObject);
+		loaded.name = "odinhorse (loaded)";
+		SoundMixMan.PatchAssetBundle("odinhorse");
+		World.WakeAudio("Master", "Master/SFX");
+		Object.Destroy(Resources.FindObjectsOfTypeAll<AssetBundle>().Single(b => b.name == "odinhorse"));
+		loaded.name = "odinhorse";
+		AssetBundle.Build("odinhorse", assets);
+		Assert.Same(sfx, fresh.outputAudioMixerGroup);
 	}
 }
