@@ -1452,8 +1452,7 @@ internal static class MountedAttacks
 				return;
 			}
 
-			Player player = __instance;
-			__instance.m_nview.Register<Vector3, float>(UnhorseRpc, (_, dir, power) => Unhorse(player, dir, power));
+			__instance.m_nview.Register<Vector3, float>(UnhorseRpc, (_, dir, power) => Unhorse(__instance, dir, power));
 		}
 	}
 
