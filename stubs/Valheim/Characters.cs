@@ -284,7 +284,7 @@ public sealed class Player : Humanoid
 	{
 		foreach (ItemDrop item in Resources.FindObjectsOfTypeAll<ItemDrop>())
 		{
-			if (item.gameObject.activeInHierarchy && item.m_autoPickup
+			if (item.gameObject.activeInHierarchy
 				&& Vector3.Distance(item.transform.position, transform.position) <= m_autoPickupRange)
 			{
 				m_inventory.Add(item.m_itemData);

@@ -16,7 +16,6 @@ public interface IEquipmentVisual
 public sealed class ItemDrop : MonoBehaviour
 {
 	public ItemData m_itemData = new();
-	public bool m_autoPickup = true;
 
 	[Serializable]
 	public sealed class ItemData
@@ -239,7 +238,6 @@ public sealed class VisEquipment : MonoBehaviour
 public sealed class CharacterAnimEvent : MonoBehaviour
 {
 	public Foot[] m_feets = [new(AvatarIKGoal.LeftFoot), new(AvatarIKGoal.RightFoot)];
-	public bool m_footIK = true;
 	public float m_lookAtWeight = 0.5f;
 	public float m_headLookWeight = 1f;
 	public float m_eyeLookWeight;
@@ -282,7 +280,7 @@ public sealed class CharacterAnimEvent : MonoBehaviour
 	{
 		foreach (Foot foot in m_feets)
 		{
-			foot.m_ikWeight = m_footIK && m_character.IsOnGround() ? 1f : 0f;
+			foot.m_ikWeight = m_character.IsOnGround() ? 1f : 0f;
 			m_animator.SetIKPositionWeight(foot.m_ikHandle, foot.m_ikWeight);
 			m_animator.SetIKRotationWeight(foot.m_ikHandle, foot.m_ikWeight);
 		}
